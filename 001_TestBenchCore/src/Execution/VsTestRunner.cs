@@ -5,6 +5,7 @@ using Microsoft.VisualStudio.TestPlatform.ObjectModel;
 using Microsoft.VisualStudio.TestPlatform.ObjectModel.Client;
 using Microsoft.VisualStudio.TestPlatform.ObjectModel.Logging;
 using TestBench.Core.Model;
+using TestResult = TestBench.Core.Model.TestResult;
 
 namespace TestBench.Core.Execution;
 
