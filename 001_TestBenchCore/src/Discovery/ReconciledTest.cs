@@ -95,7 +95,7 @@ public sealed class ReconciledTest
     /// A higher rank is worse. Failed outranks Crashed, so a retry that failed beats one that
     /// crashed. Statuses not listed rank with NotRun.
     /// </summary>
-    private static int SeverityRank(TestStatus status) => status switch
+    internal static int SeverityRank(TestStatus status) => status switch
     {
         TestStatus.NotRun => 0,
         TestStatus.Skipped => 1,

@@ -498,7 +498,7 @@ public sealed class RunHistoryStore
         {
             // Only one passing observation — nothing to compare "now" against, so a percent
             // change is not a meaningful number to report.
-            return new TimingSummary(fullyQualifiedName, latest, latest, 1, PercentChange: null, IsRegression: false);
+            return new TimingSummary(fullyQualifiedName, latest, latest, 1, ChangePercent: null, IsRegression: false);
         }
 
         var median = Median(baseline);
@@ -557,7 +557,7 @@ public sealed class RunHistoryStore
 
         if (byRun.Count == 0)
         {
-            return new FailureExplanation(fullyQualifiedName, LastPassingRunId: null, LastPassingUtc: null,
+            return new FailureExplanation(fullyQualifiedName, LastPassingRunId: null, LastPassedUtc: null,
                 ChangedFiles: Array.Empty<ChangedFile>(), Note: "No recorded runs for this test — check the exact name against discover output; names must match in full.");
         }
 
@@ -577,7 +577,7 @@ public sealed class RunHistoryStore
         var lastPassing = byRun.Skip(1).FirstOrDefault(group => group.Status == (int)TestStatus.Passed);
         if (lastPassing is null)
         {
-            return new FailureExplanation(fullyQualifiedName, LastPassingRunId: null, LastPassingUtc: null,
+            return new FailureExplanation(fullyQualifiedName, LastPassingRunId: null, LastPassedUtc: null,
                 ChangedFiles: Array.Empty<ChangedFile>(),
                 Note: "This test has no recorded passing run, so there is no 'since it last passed' to compare.");
         }
