@@ -47,7 +47,8 @@ public sealed class DotnetTestRunner : ITestRunner
                 cancellationToken).ConfigureAwait(false);
 
             // No TRX means the run never reached the tests: a failed build, a bad project.
-            var tests = File.Exists(trxPath) ? TrxParser.Parse(trxPath) : [];
+            var reachedTests = File.Exists(trxPath);
+            var tests = reachedTests ? TrxParser.Parse(trxPath) : [];
             foreach (var test in tests)
             {
                 observer?.OnTestCompleted(test);
@@ -61,7 +62,7 @@ public sealed class DotnetTestRunner : ITestRunner
                 Command = command.ToDisplayString(),
                 Configuration = options.Configuration,
                 Tests = tests,
-                ExitCode = tests.Count == 0 && result.ExitCode == 0 ? 1 : result.ExitCode,
+                ExitCode = !reachedTests && result.ExitCode == 0 ? 1 : result.ExitCode,
                 RunnerOutput = output.ToString(),
             };
         }
