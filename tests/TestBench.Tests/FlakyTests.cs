@@ -10,21 +10,13 @@ public sealed class FlakyTests : IDisposable
     private const string Doubles = "Calc.Tests.CalculatorTests.Doubles";
     private const string Inner = "Calc.Tests.CalculatorTests+Nested.Inner";
     private readonly TempFixture _fixture = new();
-    private readonly string _databasePath;
 
-    public FlakyTests() => _databasePath = _fixture.Root + ".db";
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        _fixture.Dispose();
-        File.Delete(_databasePath);
-    }
+    public void Dispose() => _fixture.Dispose();
 
     [Fact]
     public void FlipsWithoutAReachingChangeAreFlakyAndOnIdenticalSourceProven()
     {
-        var recorder = new RunRecorder(_databasePath);
+        var recorder = new RunRecorder(_fixture.DatabasePath);
         void Record(TestStatus adds, TestStatus inner, TestStatus doubles) => recorder.SaveRun(
             HistoryScratch.Run(DateTimeOffset.UtcNow, (Adds, adds, null), (Inner, inner, null), (Doubles, doubles, null)),
             _fixture.TestProject, false, recorder.CaptureSource(_fixture.Root)!.ManifestId);
@@ -39,7 +31,7 @@ public sealed class FlakyTests : IDisposable
         Record(Pass, Fail, Fail);
 
         var map = ImpactAnalyzer.Create(ProjectSourceCollector.CollectSourceFiles(_fixture.TestProject)).BuildMap();
-        using var database = HistoryDatabase.Open(_databasePath);
+        using var database = HistoryDatabase.Open(_fixture.DatabasePath);
         var detector = new FlakyDetector(database);
         var report = detector.Detect(_fixture.TestProject, 100, map, _fixture.Root);
 

@@ -9,21 +9,11 @@ public sealed class ReplayBisectTests : IDisposable
 {
     private const string Adds = "Calc.Tests.CalculatorTests.Adds";
     private readonly TempFixture _fixture = new();
-    private readonly string _databasePath;
     private readonly RunRecorder _recorder;
 
-    public ReplayBisectTests()
-    {
-        _databasePath = _fixture.Root + ".db";
-        _recorder = new RunRecorder(_databasePath);
-    }
+    public ReplayBisectTests() => _recorder = new RunRecorder(_fixture.DatabasePath);
 
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        _fixture.Dispose();
-        File.Delete(_databasePath);
-    }
+    public void Dispose() => _fixture.Dispose();
 
     private long Record(TestRun run, long? manifestId) => _recorder.SaveRun(run, _fixture.TestProject, true, manifestId)!.Value;
 
@@ -34,7 +24,7 @@ public sealed class ReplayBisectTests : IDisposable
         var run = await new DotnetTestRunner().RunAsync(new RunOptions { ProjectPath = _fixture.TestProject }, null, CancellationToken.None);
         var runId = Record(run, capture.ManifestId);
 
-        using var database = HistoryDatabase.Open(_databasePath);
+        using var database = HistoryDatabase.Open(_fixture.DatabasePath);
         var service = new RunReplayService(database);
         var materialized = service.Materialize(runId);
 
@@ -77,7 +67,7 @@ public sealed class ReplayBisectTests : IDisposable
         File.WriteAllText(_fixture.File("Calc/Greeter.cs"), File.ReadAllText(_fixture.File("Calc/Greeter.cs")).Replace("+ name", "+ name + \"!\""));
         var bad = Record(Run(TestStatus.Failed), _recorder.CaptureSource(_fixture.Root)!.ManifestId);
 
-        using var database = HistoryDatabase.Open(_databasePath);
+        using var database = HistoryDatabase.Open(_fixture.DatabasePath);
         var service = new BisectService(database);
         var transition = service.FindTransition(Adds, _fixture.TestProject);
         Assert.Equal((good, bad), (transition.LastPassingRunId, transition.FirstFailingRunId));

@@ -30,8 +30,13 @@ public sealed class TempFixture : IDisposable
 
     public string TestProject => File("Calc.Tests/Calc.Tests.csproj");
 
+    /// <summary>A history database beside the copy, so captures of the copy never hold it.</summary>
+    public string DatabasePath => Root + ".db";
+
     public void Dispose()
     {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        System.IO.File.Delete(DatabasePath);
         try { Directory.Delete(Root, recursive: true); }
         catch (IOException) { }
     }

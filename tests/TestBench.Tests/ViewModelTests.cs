@@ -10,16 +10,8 @@ public sealed class ViewModelTests : IDisposable
 {
     private const string Class = "Calc.Tests.CalculatorTests";
     private readonly TempFixture _fixture = new();
-    private readonly string _databasePath;
 
-    public ViewModelTests() => _databasePath = _fixture.Root + ".db";
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        _fixture.Dispose();
-        File.Delete(_databasePath);
-    }
+    public void Dispose() => _fixture.Dispose();
 
     [Fact]
     public async Task SolutionOffersItsTestProjectsAndSearchNarrowsTheRun()
@@ -61,7 +53,7 @@ public sealed class ViewModelTests : IDisposable
     [Fact]
     public async Task RunUpdatesTheTreeShowsFailuresFirstAndIsArchived()
     {
-        var main = new MainViewModel(recorder: new RunRecorder(_databasePath));
+        var main = new MainViewModel(recorder: new RunRecorder(_fixture.DatabasePath));
         await main.LoadProjectCommand.ExecuteAsync(_fixture.TestProject);
         Assert.Empty(main.SolutionProjects);
 
@@ -75,7 +67,7 @@ public sealed class ViewModelTests : IDisposable
         Assert.Equal(TestStatus.Passed, main.Roots[0].Children.Single(node => node.Name == "Doubles").Status);
         Assert.Equal(8, main.CompletedCount);
 
-        using var database = HistoryDatabase.Open(_databasePath);
+        using var database = HistoryDatabase.Open(_fixture.DatabasePath);
         var archived = new RunHistoryStore(database).LatestRun()!;
         Assert.Equal((_fixture.TestProject, 2), (archived.ProjectPath, archived.Failed));
         Assert.NotNull(archived.ManifestId);
