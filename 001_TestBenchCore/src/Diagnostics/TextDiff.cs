@@ -48,12 +48,21 @@ public static class TextDiff
             }
         }
 
+        // Each change keeps itself and up to contextLines rows on either side.
         var context = Math.Max(contextLines, 0);
-        return all
-            .Where((line, index) => line.IsChange || Enumerable
-                .Range(Math.Max(0, index - context), Math.Min(all.Count, index + context + 1) - Math.Max(0, index - context))
-                .Any(near => all[near].IsChange))
-            .ToList();
+        var keep = new bool[all.Count];
+        for (var index = 0; index < all.Count; index++)
+        {
+            if (all[index].IsChange)
+            {
+                for (var near = Math.Max(0, index - context); near <= Math.Min(all.Count - 1, index + context); near++)
+                {
+                    keep[near] = true;
+                }
+            }
+        }
+
+        return all.Where((_, index) => keep[index]).ToList();
     }
 
     private static string[] Split(string? text) =>
