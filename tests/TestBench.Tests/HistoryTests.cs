@@ -127,6 +127,26 @@ public sealed class HistoryTests : IDisposable
     }
 
     [Fact]
+    public void ReadersFollowARerunStoredAsIdenticalToAnEarlierRun()
+    {
+        _scratch.Record(1, null, ("T.A", Pass, "a"));
+        _scratch.Record(1, null, ("T.A", Fail, "a"));
+        var passedAgain = _scratch.Record(1, null, ("T.A", Pass, "a"));
+
+        using var database = _scratch.Open();
+        var store = new RunHistoryStore(database);
+        Assert.NotNull(store.LatestRun()!.IdenticalToRunId);
+        Assert.Equal(passedAgain, store.FindLastRunWhereTestPassed("T.A")!.Id);
+        Assert.Equal(passedAgain, store.Explain("T.A").LastPassingRunId);
+        var transition = new BisectService(database).FindTransition("T.A", HistoryScratch.Project);
+        Assert.Equal((passedAgain, (long?)null), (transition.LastPassingRunId, transition.FirstFailingRunId));
+
+        var changed = _scratch.Record(1, null, ("T.A", Pass, "c"));
+        var drift = Assert.Single(new OutputDriftDetector(database).AgainstPrevious(changed).Drifts);
+        Assert.Equal((passedAgain, true), (drift.BeforeRunId, drift.IsSilent));
+    }
+
+    [Fact]
     public void SessionsSplitOnIdleGapsAndRenderAsTextAndHtml()
     {
         _scratch.Record(0, "claude-code", ("T.A", Pass, null));
@@ -199,5 +219,12 @@ public sealed class HistoryTests : IDisposable
         Assert.True(detector.RemoveBaseline("release"));
         Assert.False(detector.RemoveBaseline("release"));
         Assert.Equal(first, detector.GetBaseline()!.RunId);
+
+        var failedAgain = new TestResult { FullyQualifiedName = "T.B", DisplayName = "T.B", Status = Fail, Output = "same", ErrorMessage = "bang" };
+        var reworded = new RunHistoryStore(database).SaveRun(new TestRun
+        {
+            RunId = Guid.NewGuid(), Started = DateTimeOffset.UtcNow, Finished = DateTimeOffset.UtcNow, Command = "dotnet test", Tests = [failedAgain],
+        }, HistoryScratch.Project, false, null);
+        Assert.False(Assert.Single(detector.Compare(second, reworded).Drifts).IsSilent);
     }
 }

@@ -50,7 +50,7 @@ public sealed class BisectService
         var entries = _database.Connection.GetTable<TestResultRecord>()
             .Join(_database.Connection.GetTable<RunRecord>(),
                 result => result.RunId,
-                run => run.Id,
+                run => run.IdenticalToRunId ?? run.Id,
                 (result, run) => new { result, run })
             .Where(joined => joined.result.FullyQualifiedName == test)
             .OrderByDescending(joined => joined.run.Id)

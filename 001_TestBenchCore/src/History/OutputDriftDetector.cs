@@ -38,7 +38,7 @@ public sealed record OutputDriftReport(
     IReadOnlyList<string> RemovedTests,
     string Summary)
 {
-    /// <summary>The drifts whose status did not change.</summary>
+    /// <summary>The drifts whose status stayed passed.</summary>
     public IReadOnlyList<OutputDrift> Silent => Drifts.Where(drift => drift.IsSilent).ToList();
 
     /// <summary>Whether anything at all differs between the runs.</summary>
@@ -115,15 +115,19 @@ public sealed class OutputDriftDetector
         {
             var name = result.FullyQualifiedName;
             // One query per test in the run, so cost grows with the number of tests.
-            var previousRunId = connection.GetTable<TestResultRecord>()
-                .Where(row => row.FullyQualifiedName == name && row.RunId < runId)
-                .OrderByDescending(row => row.RunId)
-                .Select(row => (long?)row.RunId)
+            // A metadata-only run holds its results under IdenticalToRunId, so each earlier run is
+            // joined to its rows through that pointer.
+            var previousRun = connection.GetTable<RunRecord>()
+                .Join(connection.GetTable<TestResultRecord>(), run => run.IdenticalToRunId ?? run.Id, row => row.RunId,
+                    (run, row) => new { run, row })
+                .Where(h => h.row.FullyQualifiedName == name && h.run.Id < runId)
+                .OrderByDescending(h => h.run.Id)
+                .Select(h => new { h.run.Id, h.row.RunId })
                 .FirstOrDefault();
 
-            // A null RunId means no earlier run ever recorded this test, so it counts as new
+            // None found means no earlier run ever recorded this test, so it counts as new
             // rather than as a drift.
-            if (previousRunId is not { } before)
+            if (previousRun is null)
             {
                 added.Add(name);
                 continue;
@@ -132,7 +136,7 @@ public sealed class OutputDriftDetector
             // Re-reads the earlier run's rows for this one name; grouping is reused so several
             // rows for a name collapse the same way as in the current run.
             var beforeResult = TestResultGrouping.ByName(
-                connection.GetTable<TestResultRecord>().Where(row => row.FullyQualifiedName == name && row.RunId == before).ToList());
+                connection.GetTable<TestResultRecord>().Where(row => row.FullyQualifiedName == name && row.RunId == previousRun.RunId).ToList());
             // Guards the case where the row query finds a run id but grouping yields no entry
             // under this name; the test is then treated as new.
             if (!beforeResult.TryGetValue(name, out var previous))
@@ -143,6 +147,7 @@ public sealed class OutputDriftDetector
 
             // Each test may be compared against a different earlier run; the report carries the
             // smallest of them, and 0 when none was found.
+            var before = previousRun.Id;
             earliestBefore = Math.Min(earliestBefore, before);
             drifts.AddRange(Compare(previous, result, before, runId, contextLines));
         }
@@ -240,7 +245,7 @@ public sealed class OutputDriftDetector
             afterRunId,
             ((TestStatus)before.Status).ToString(),
             ((TestStatus)after.Status).ToString(),
-            IsSilent: before.Status == after.Status,
+            IsSilent: before.Status == after.Status && after.Status == (int)TestStatus.Passed,
             Diff: TextDiff.Compare(beforeText, afterText, contextLines));
     }
 
@@ -265,7 +270,7 @@ public sealed class OutputDriftDetector
             return $"No behavioural change across {compared} test(s).";
         }
 
-        // Drifts that are not silent are the ones whose status changed, so the two counts together
+        // Drifts that are not silent changed status or did not pass, so the two counts together
         // cover every drift.
         int silent = drifts.Count(drift => drift.IsSilent);
         var parts = new List<string>();
@@ -276,7 +281,7 @@ public sealed class OutputDriftDetector
 
         if (drifts.Count - silent > 0)
         {
-            parts.Add($"{drifts.Count - silent} changed status and output");
+            parts.Add($"{drifts.Count - silent} changed output while failing or changing status");
         }
 
         if (added.Count > 0)

@@ -249,7 +249,7 @@ public sealed class RunHistoryStore
             .Join(
                 db.GetTable<RunRecord>(),
                 result => result.RunId,
-                run => run.Id,
+                run => run.IdenticalToRunId ?? run.Id,
                 (result, run) => new { result, run })
             .Where(h => h.result.FullyQualifiedName == fullyQualifiedName)
             .OrderByDescending(h => h.run.Id)
@@ -533,7 +533,7 @@ public sealed class RunHistoryStore
             .Join(
                 db.GetTable<RunRecord>(),
                 result => result.RunId,
-                run => run.Id,
+                run => run.IdenticalToRunId ?? run.Id,
                 (result, run) => new { result, run })
             .Where(h => h.result.FullyQualifiedName == fullyQualifiedName)
             .OrderByDescending(h => h.run.Id)
