@@ -15,12 +15,17 @@ public static class TestProjectFinder
 
     /// <summary>
     /// Full paths of the solution's projects that exist and are test projects (they reference
-    /// Microsoft.NET.Test.Sdk or set IsTestProject), in solution order.
+    /// Microsoft.NET.Test.Sdk or set IsTestProject), in solution order; none for a missing solution.
     /// </summary>
     public static IReadOnlyList<string> Find(string solutionPath)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(solutionPath);
         var solution = Path.GetFullPath(solutionPath);
+        if (!File.Exists(solution))
+        {
+            return [];
+        }
+
         var directory = Path.GetDirectoryName(solution)!;
 
         var relativePaths = solution.EndsWith(".slnx", StringComparison.OrdinalIgnoreCase)

@@ -116,6 +116,20 @@ public sealed partial class MainViewModel : ObservableObject
         Gates.Add(new GateViewModel("Integration Tests", "RUN_INTEGRATION_TESTS", "1"));
         Gates.Add(new GateViewModel("Slow Tests", "RUN_SLOW_TESTS", "1"));
         Gates.Add(new GateViewModel("Network Tests", "RUN_NETWORK_TESTS", "1"));
+        // A gate's only notifying property is IsEnabled, which changes the command's environment.
+        foreach (var gate in Gates)
+        {
+            gate.PropertyChanged += (_, _) => UpdateGeneratedCommand();
+        }
+
+        // IsRunning reads RunCommand.IsRunning, so it is raised whenever the command raises its own.
+        RunCommand.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(RunCommand.IsRunning))
+            {
+                OnPropertyChanged(nameof(IsRunning));
+            }
+        };
 
         UpdateGeneratedCommand();
     }
@@ -246,9 +260,6 @@ public sealed partial class MainViewModel : ObservableObject
             return;
         }
 
-        // IsRunning reads RunCommand.IsRunning, which no generated property change announces, so
-        // it is raised by hand here and again in the inner finally.
-        OnPropertyChanged(nameof(IsRunning));
         StatusMessage = "Running...";
         CompletedCount = 0;
 
@@ -270,9 +281,7 @@ public sealed partial class MainViewModel : ObservableObject
         // than one scrolling stream. The duration is a rough total: run, capture, save, and
         // applying the results.
         var runScope = _log.BeginOperation("Tests", "Run", $"engine={Engine}, build={Build}");
-        // Two nested try blocks make the finally that raises IsRunning run before the run's log
-        // scope is disposed. That way the scope's duration covers that last step, and the scope is
-        // closed even if raising the notification throws.
+        // The outer finally closes the run's log scope whatever the inner block ends with.
         try
         {
         try
@@ -313,10 +322,6 @@ public sealed partial class MainViewModel : ObservableObject
         {
             _log.Error("Tests", "The run failed unexpectedly.", ex);
             StatusMessage = "The run failed: " + ex.Message;
-        }
-        finally
-        {
-            OnPropertyChanged(nameof(IsRunning));
         }
         }
         finally
@@ -651,6 +656,14 @@ public sealed partial class MainViewModel : ObservableObject
     partial void OnBuildChanged(bool value) => UpdateGeneratedCommand();
     partial void OnConfigurationChanged(string value) => UpdateGeneratedCommand();
     partial void OnVerbosityChanged(Verbosity value) => UpdateGeneratedCommand();
+
+    partial void OnShowOnlyFailuresChanged(bool value)
+    {
+        if (LastRun is { } run)
+        {
+            ApplyRun(run);
+        }
+    }
 
     partial void OnEngineChanged(TestEngine value)
     {

@@ -35,18 +35,17 @@ public sealed partial class TestNodeViewModel : ObservableObject
     [ObservableProperty] private TestStatus _status;
     [ObservableProperty] private TimeSpan _duration;
     [ObservableProperty] private bool _isVisible = true;
-    [ObservableProperty] private bool _isChecked = true;
 
     /// <summary>The test's name; a class node's own name.</summary>
     public string FullyQualifiedName => Test?.FullyQualifiedName ?? Name;
 
     /// <summary>
-    /// The visible, ticked tests at or below this node: a hidden or unticked node takes its whole
-    /// subtree out of the run.
+    /// The visible tests at or below this node: a hidden node takes its whole subtree out of the
+    /// run.
     /// </summary>
     public IEnumerable<TestNodeViewModel> SelectedTests()
     {
-        if (!IsVisible || !IsChecked)
+        if (!IsVisible)
         {
             return [];
         }

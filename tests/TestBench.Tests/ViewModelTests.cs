@@ -32,14 +32,10 @@ public sealed class ViewModelTests : IDisposable
         Assert.Equal(1, main.SelectedCount);
         Assert.Equal($"FullyQualifiedName={Class}.SlowGate", main.BuildRunOptions().Filter);
         main.Gates.Single(gate => gate.EnvironmentVariable == "RUN_SLOW_TESTS").IsEnabled = true;
+        Assert.StartsWith("RUN_SLOW_TESTS=1 dotnet test", main.GeneratedCommand);
         main.Build = false;
         Assert.Equal($"RUN_SLOW_TESTS=1 dotnet test {_fixture.TestProject} -c Debug --no-build --filter FullyQualifiedName={Class}.SlowGate -v normal",
             main.GeneratedCommand);
-
-        main.SearchText = string.Empty;
-        main.Roots[1].IsChecked = false;
-        Assert.Equal(5, main.SelectedCount);
-        Assert.DoesNotContain("Nested", main.BuildRunOptions().Filter);
 
         main.Engine = TestEngine.VsTest;
         Assert.True(main.SupportsLiveResults);
@@ -48,6 +44,9 @@ public sealed class ViewModelTests : IDisposable
         await main.LoadProjectCommand.ExecutionTask!;
         Assert.Equal(["Other.Tests.OtherTests"], main.Roots.Select(root => root.Name));
         Assert.Equal(2, main.SolutionProjects.Count);
+
+        await main.LoadProjectCommand.ExecuteAsync(_fixture.File("Missing.sln"));
+        Assert.Equal("No test projects found in Missing.sln.", main.StatusMessage);
     }
 
     [Fact]
@@ -56,8 +55,11 @@ public sealed class ViewModelTests : IDisposable
         var main = new MainViewModel(recorder: new RunRecorder(_fixture.DatabasePath));
         await main.LoadProjectCommand.ExecuteAsync(_fixture.TestProject);
         Assert.Empty(main.SolutionProjects);
+        var running = new List<bool>();
+        main.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(main.IsRunning)) running.Add(main.IsRunning); };
 
         await main.RunCommand.ExecuteAsync(null);
+        Assert.Equal([true, false], running);
 
         Assert.Equal([Class + ".Fails", Class + ".Pending", Class + ".SlowGate"], main.Results.Select(result => result.FullyQualifiedName));
         Assert.Equal(Class + ".Fails", main.SelectedResult!.FullyQualifiedName);
@@ -66,6 +68,8 @@ public sealed class ViewModelTests : IDisposable
         Assert.Equal(TestStatus.Failed, main.Roots[0].Status);
         Assert.Equal(TestStatus.Passed, main.Roots[0].Children.Single(node => node.Name == "Doubles").Status);
         Assert.Equal(8, main.CompletedCount);
+        main.ShowOnlyFailures = false;
+        Assert.Contains(main.Results, result => result.Status == TestStatus.Passed);
 
         using var database = HistoryDatabase.Open(_fixture.DatabasePath);
         var archived = new RunHistoryStore(database).LatestRun()!;
