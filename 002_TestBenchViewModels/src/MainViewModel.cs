@@ -281,9 +281,6 @@ public sealed partial class MainViewModel : ObservableObject
         // than one scrolling stream. The duration is a rough total: run, capture, save, and
         // applying the results.
         var runScope = _log.BeginOperation("Tests", "Run", $"engine={Engine}, build={Build}");
-        // The outer finally closes the run's log scope whatever the inner block ends with.
-        try
-        {
         try
         {
             var options = BuildRunOptions();
@@ -322,7 +319,6 @@ public sealed partial class MainViewModel : ObservableObject
         {
             _log.Error("Tests", "The run failed unexpectedly.", ex);
             StatusMessage = "The run failed: " + ex.Message;
-        }
         }
         finally
         {
