@@ -44,13 +44,18 @@ public sealed class ReplayBisectTests : IDisposable
         Assert.True(replay.IsFaithful, replay.Summary);
         Assert.Equal(7, replay.Matched.Count);
 
+        var mine = Path.Combine(replay.Directory, "mine.txt");
+        File.WriteAllText(mine, "not from the archive");
         var subset = await service.ReplayAsync(runId, new ReplayOptions
         {
             TargetDirectory = replay.Directory,
+            Overwrite = true,
+            KeepDirectory = false,
             Filter = FilterBuilder.FromFullyQualifiedNames([Adds]),
         });
         Assert.True(subset.IsFaithful, subset.Summary);
         Assert.Equal([Adds], subset.Matched);
+        Assert.True(File.Exists(mine));
 
         var uncaptured = Record(run, null);
         var refused = await service.ReplayAsync(uncaptured);

@@ -67,6 +67,11 @@ public sealed class RunnerTests(TempFixture fixture) : IClassFixture<TempFixture
         Assert.Equal(TestStatus.Passed, statuses[Class + ".SlowGate"]);
         Assert.Equal(TestStatus.Passed, statuses[Class + ".Doubles(value: 2, expected: 4)"]);
         Assert.Equal("adding 1 and 2", run.Tests.Single(test => test.DisplayName == "Adds two numbers").Output);
+
+        using var cancel = new CancellationTokenSource();
+        cancel.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => runner.RunAsync(
+            new RunOptions { ProjectPath = fixture.TestProject, Build = false }, null, cancel.Token));
     }
 
     [Fact]

@@ -28,7 +28,8 @@ public sealed record ReplayOptions
 
 	/// <summary>
 	/// Keep the materialised directory afterwards. It is kept by default; when
-	/// false it is removed once the verification has been made.
+	/// false it is removed once the verification has been made, unless it existed
+	/// before the replay.
 	/// </summary>
 	public bool KeepDirectory { get; init; } = true;
 

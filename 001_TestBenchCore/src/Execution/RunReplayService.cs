@@ -100,6 +100,9 @@ public sealed class RunReplayService
 		CancellationToken cancellationToken = default)
 	{
 		var settings = options ?? new ReplayOptions();
+		// A target that already exists is the caller's own and may hold unrelated files, so it is
+		// never removed afterwards; only a directory this replay created is.
+		var callersDirectory = settings.TargetDirectory is { } target && Directory.Exists(target);
 		var materialized = Materialize(runId, settings.TargetDirectory, settings.Overwrite, cancellationToken);
 
 		// Checked before materialise-only so a tree whose project cannot be found reports that
@@ -155,7 +158,7 @@ public sealed class RunReplayService
 		var verification = Verify(runId, materialized.Directory, replayed, filtered: settings.Filter is not null);
 		// Removal happens only after verification, because the runner's output may still live
 		// inside the directory.
-		if (!settings.KeepDirectory)
+		if (!settings.KeepDirectory && !callersDirectory)
 		{
 			TryDelete(materialized.Directory);
 		}

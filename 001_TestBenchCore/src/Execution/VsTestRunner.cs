@@ -79,9 +79,10 @@ public sealed class VsTestRunner : ITestRunner
             await Task.Run(() =>
             {
                 wrapper.StartSession();
-                // The cancellation registration lives only while RunTests runs. A cancel that
-                // arrives during StartSession is not seen until RunTests registers it, and if the
-                // token is already cancelled, the callback fires at once.
+                // No run exists yet for CancelTestRun to stop, so a cancel that arrived before or
+                // during StartSession ends the run here, as a cancelled build or dotnet test does.
+                cancellationToken.ThrowIfCancellationRequested();
+                // The cancellation registration lives only while RunTests runs.
                 using var registration = cancellationToken.Register(() =>
                 {
                     try { wrapper.CancelTestRun(); }
@@ -95,7 +96,7 @@ public sealed class VsTestRunner : ITestRunner
                     handler);
             }, CancellationToken.None).ConfigureAwait(false);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Any exception from the console, including during StartSession, gives a failed run
             // with no results. Results that were already streamed to the observer are dropped.

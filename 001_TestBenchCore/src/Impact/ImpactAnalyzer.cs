@@ -333,10 +333,10 @@ public sealed class ImpactAnalyzer {
 
     private static string? ReadOrNull(string path) {
         try {
-            // A missing file and an IOException both yield null. Create skips such files and
-            // Update removes them.
+            // A missing file, an IOException and a denied read all yield null. Create skips such
+            // files and Update removes them.
             return File.Exists(path) ? File.ReadAllText(path) : null;
-        } catch (IOException) {
+        } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) {
             return null;
         }
     }

@@ -79,9 +79,8 @@ public sealed class ImpactMapCache
     {
         ArgumentNullException.ThrowIfNull(files);
 
-        // Keys are compared ignoring case, so two paths differing only in case collapse into one
-        // entry and the later file's hash wins.
-        var hashes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        // Keys are compared exactly, so two paths differing only in case keep a hash each.
+        var hashes = new Dictionary<string, string>(StringComparer.Ordinal);
 
         foreach (var file in files)
         {
@@ -205,7 +204,7 @@ public sealed class ImpactMapCache
         var document = new CacheDocument
         {
             Hashes = hashes.ToDictionary(
-                pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase),
+                pair => pair.Key, pair => pair.Value, StringComparer.Ordinal),
             TestDependencies = map.TestDependencies.ToDictionary(
                 pair => pair.Key, pair => pair.Value.ToList(), StringComparer.Ordinal),
             TypesByFile = map.TypesByFile.ToDictionary(
