@@ -628,7 +628,7 @@ public sealed partial class MainViewModel : ObservableObject
         UpdateGeneratedCommand();
     }
 
-    partial void OnSelectedSolutionProjectChanged(SolutionProjectViewModel? value)
+    async partial void OnSelectedSolutionProjectChanged(SolutionProjectViewModel? value)
     {
         // Selections made through SetPickerSelection must not read back as a switch to another
         // project.
@@ -641,8 +641,17 @@ public sealed partial class MainViewModel : ObservableObject
         // together and identical — there is one way to load a project, whoever asked for it.
         if (LoadProjectCommand.CanExecute(value.Path))
         {
-            // This is fire-and-forget. The command itself surfaces any errors.
-            _ = LoadProjectCommand.ExecuteAsync(value.Path);
+            // Nothing else awaits a load started from the picker, so its failure is reported here.
+            try
+            {
+                await LoadProjectCommand.ExecuteAsync(value.Path);
+            }
+            catch (Exception ex)
+            {
+                _log.Error("Tests", "Loading the project failed.", ex);
+                StatusMessage = "Could not load the project: " + ex.Message;
+            }
+
             return;
         }
 

@@ -1,3 +1,4 @@
+using TestBench.Core.Discovery;
 using TestBench.Core.Execution;
 using TestBench.Core.History;
 using TestBench.Core.Impact;
@@ -47,6 +48,17 @@ public sealed class ViewModelTests : IDisposable
 
         await main.LoadProjectCommand.ExecuteAsync(_fixture.File("Missing.sln"));
         Assert.Equal("No test projects found in Missing.sln.", main.StatusMessage);
+
+        var failing = new MainViewModel(new FailingDiscoverer());
+        await Assert.ThrowsAsync<IOException>(() => failing.LoadProjectCommand.ExecuteAsync(_fixture.File("Sample.sln")));
+        failing.SelectedSolutionProject = failing.SolutionProjects[1];
+        Assert.Equal("Could not load the project: unreadable", failing.StatusMessage);
+    }
+
+    private sealed class FailingDiscoverer : ITestDiscoverer
+    {
+        public Task<IReadOnlyList<DiscoveredTest>> DiscoverAsync(string projectPath, CancellationToken cancellationToken) =>
+            Task.FromException<IReadOnlyList<DiscoveredTest>>(new IOException("unreadable"));
     }
 
     [Fact]
