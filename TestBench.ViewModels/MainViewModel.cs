@@ -601,7 +601,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // The text is trimmed, so a query of only spaces behaves like an empty one and shows every
         // row.
-        var q = value?.Trim() ?? string.Empty;
+        var query = value?.Trim() ?? string.Empty;
 
         foreach (var node in Roots)
         {
@@ -609,17 +609,17 @@ public sealed partial class MainViewModel : ObservableObject
             foreach (var child in node.Children)
             {
                 // A test also matches through any trait whose text contains the query.
-                var matches = q.Length == 0
-                              || child.FullyQualifiedName.Contains(q, StringComparison.OrdinalIgnoreCase)
-                              || (child.Test?.Traits.Any(t => t.ToString().Contains(q, StringComparison.OrdinalIgnoreCase)) ?? false);
+                var matches = query.Length == 0
+                              || child.FullyQualifiedName.Contains(query, StringComparison.OrdinalIgnoreCase)
+                              || (child.Test?.Traits.Any(t => t.ToString().Contains(query, StringComparison.OrdinalIgnoreCase)) ?? false);
                 child.IsVisible = matches;
                 anyMatch |= matches;
             }
 
             // A class stays visible when its own name matches, even if none of its tests do.
             node.IsVisible = anyMatch
-                             || q.Length == 0
-                             || node.Name.Contains(q, StringComparison.OrdinalIgnoreCase);
+                             || query.Length == 0
+                             || node.Name.Contains(query, StringComparison.OrdinalIgnoreCase);
         }
 
         // The selected count and the generated command both depend on the tree, so both are

@@ -85,8 +85,8 @@ public sealed class BisectService
         }
 
         // Narrowing needs a passing end, so a test that never passed in the window stops here.
-        var bad = entries.FindLastIndex(entry => entry.Status == (int)TestStatus.Passed);
-        if (bad < 0)
+        var lastPass = entries.FindLastIndex(entry => entry.Status == (int)TestStatus.Passed);
+        if (lastPass < 0)
         {
             return new BisectTransition(
                 test, null, null, null, null, 0,
@@ -96,21 +96,21 @@ public sealed class BisectService
 
         // Only a status after the most recent pass counts. Warning and Error count as failing, and
         // any other status is skipped as if the run did not report the test.
-        var good = entries.FindIndex(
-            bad + 1,
+        var firstFail = entries.FindIndex(
+            lastPass + 1,
             entry => entry.Status == (int)TestStatus.Failed
                 || entry.Status == (int)TestStatus.Warning
                 || entry.Status == (int)TestStatus.Error);
-        if (good < 0)
+        if (firstFail < 0)
         {
             return new BisectTransition(
-                test, entries[bad].Id, null, ToUtc(entries[bad].FinishedUtcTicks), null, 0,
+                test, entries[lastPass].Id, null, ToUtc(entries[lastPass].FinishedUtcTicks), null, 0,
                 Array.Empty<ChangedFile>(),
-                $"'{test}' passed most recently in run {entries[bad].Id} and has not failed since.");
+                $"'{test}' passed most recently in run {entries[lastPass].Id} and has not failed since.");
         }
 
-        var passing = entries[bad];
-        var failing = entries[good];
+        var passing = entries[lastPass];
+        var failing = entries[firstFail];
 
         // A run without a manifest has no captured tree, so the transition is still reported but
         // with no changed files.
@@ -118,20 +118,20 @@ public sealed class BisectService
             ? new SourceSnapshotService(_database).Diff(passingManifest, failingManifest)
             : (IReadOnlyList<ChangedFile>)Array.Empty<ChangedFile>();
 
-        // good - bad - 1 counts the entries strictly between the two. With the pass at index 3 and
-        // the failure at index 6, that is 2 runs. Each of them reported this test with a status
-        // that is neither Passed nor a failing one.
+        // firstFail - lastPass - 1 counts the entries strictly between the two. With the pass at
+        // index 3 and the failure at index 6, that is 2 runs. Each of them reported this test with
+        // a status that is neither Passed nor a failing one.
         return new BisectTransition(
             test,
             passing.Id,
             failing.Id,
             ToUtc(passing.FinishedUtcTicks),
             ToUtc(failing.FinishedUtcTicks),
-            good - bad - 1,
+            firstFail - lastPass - 1,
             changed,
             $"'{test}' passed in run {passing.Id} and failed in run {failing.Id}, with {changed.Count} file(s) "
             + $"different between them."
-            + (good - bad > 1 ? $" {good - bad - 1} run(s) in between did not report this test." : string.Empty));
+            + (firstFail - lastPass > 1 ? $" {firstFail - lastPass - 1} run(s) in between did not report this test." : string.Empty));
     }
 
     /// <summary>Transition, then a materialised passing tree, then half the changed files at a time.</summary>

@@ -52,7 +52,7 @@ public static class ManifestTimeline
         var snapshots = new SourceSnapshotService(database);
         var entries = new List<TimelineEntry>(runsOldestFirst.Count);
         Dictionary<string, string>? previous = null;
-        long? previousParent = null;
+        long? previousManifestId = null;
 
         foreach (var run in runsOldestFirst)
         {
@@ -66,7 +66,7 @@ public static class ManifestTimeline
             // tree did not move. An entry of its own is still kept, because dropping it would make a
             // session's list disagree with a run count the user can see; it simply has nothing
             // attributable to say.
-            if (previous is not null && previousParent == manifestId)
+            if (previous is not null && previousManifestId == manifestId)
             {
                 entries.Add(new TimelineEntry(run, manifestId, Array.Empty<FileTransition>()));
                 continue;
@@ -75,10 +75,9 @@ public static class ManifestTimeline
             Dictionary<string, string> after;
             List<FileTransition> transitions;
             // The delta shortcut needs a known previous state and a manifest whose parent is the
-            // previous manifest; previousParent holds that previous manifest's id despite its
-            // name. A manifest with no parent compares null with a non-null id and falls to a full
-            // resolve.
-            if (previous is not null && ParentOf(database, manifestId) == previousParent)
+            // previous manifest. A manifest with no parent compares null with a non-null id and
+            // falls to a full resolve.
+            if (previous is not null && ParentOf(database, manifestId) == previousManifestId)
             {
                 // A run whose manifest sits directly on the previous run's manifest holds only the
                 // files it added, changed, or took out, so its state is the previous run's state with
@@ -102,7 +101,7 @@ public static class ManifestTimeline
             // The state is carried forward, so a skipped repeat of a manifest leaves it unchanged
             // for the next run.
             previous = after;
-            previousParent = manifestId;
+            previousManifestId = manifestId;
         }
 
         return entries;

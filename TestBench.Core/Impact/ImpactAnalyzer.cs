@@ -84,7 +84,7 @@ public sealed class ImpactAnalyzer {
     /// source type it reaches directly or transitively.
     /// </summary>
     public ImpactMap BuildMap(CancellationToken cancellationToken = default) {
-        var filesByType = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
+        var typesByFile = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
 
         var typeReferences = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
         var interfaceImplementations = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
@@ -104,7 +104,7 @@ public sealed class ImpactAnalyzer {
 
                 var typeKey = TypeKey(declaredType);
                 // A partial type declared in several files records each of those files.
-                Add(filesByType, filePath, typeKey);
+                Add(typesByFile, filePath, typeKey);
                 RecordInterfaces(interfaceImplementations, declaredType, typeKey);
 
                 foreach (var baseType in EnumerateBaseTypes(declaredType)) {
@@ -129,7 +129,7 @@ public sealed class ImpactAnalyzer {
         // concrete implementations.
         ExpandInterfacesToImplementations(typeReferences, interfaceImplementations);
 
-        var directKeysByTest = new Dictionary<string, IReadOnlyCollection<string>>(StringComparer.Ordinal);
+        var testDependencies = new Dictionary<string, IReadOnlyCollection<string>>(StringComparer.Ordinal);
         foreach (var (containingType, tests) in testsByContainingType) {
             foreach (var test in tests) {
                 // The test's containing type is always a seed. Edits to the fixture class, its
@@ -142,11 +142,11 @@ public sealed class ImpactAnalyzer {
                     }
                 }
 
-                directKeysByTest[test] = TransitiveClosure(seeds, typeReferences);
+                testDependencies[test] = TransitiveClosure(seeds, typeReferences);
             }
         }
 
-        return new ImpactMap(directKeysByTest, filesByType.ToDictionary(pair => pair.Key, pair => (IReadOnlyCollection<string>)pair.Value, StringComparer.Ordinal));
+        return new ImpactMap(testDependencies, typesByFile.ToDictionary(pair => pair.Key, pair => (IReadOnlyCollection<string>)pair.Value, StringComparer.Ordinal));
     }
 
     private void CollectMemberReferences(
