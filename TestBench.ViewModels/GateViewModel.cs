@@ -1,4 +1,3 @@
-using System.CodeDom.Compiler;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace TestBench.ViewModels;

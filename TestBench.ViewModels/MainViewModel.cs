@@ -1,6 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Diagnostics.CodeAnalysis;
-using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TestBench.Core;
@@ -322,7 +320,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
         finally
         {
-            runScope?.Dispose();
+            runScope.Dispose();
         }
     }
 

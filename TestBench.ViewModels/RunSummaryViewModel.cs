@@ -1,4 +1,3 @@
-using System;
 using TestBench.Core.History;
 
 namespace TestBench.ViewModels;

@@ -43,7 +43,7 @@ public static class TestReconciler
             {
                 FullyQualifiedName = test.FullyQualifiedName,
                 Discovered = test,
-                Results = (IReadOnlyList<TestResult>?)matched ?? []
+                Results = matched ?? []
             });
         }
 

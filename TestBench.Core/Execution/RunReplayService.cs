@@ -1,4 +1,3 @@
-using System.Text.Json;
 using LinqToDB;
 using TestBench.Core.Diagnostics;
 using TestBench.Core.History;

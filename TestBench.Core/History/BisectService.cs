@@ -1,4 +1,3 @@
-using System.IO;
 using LinqToDB;
 using TestBench.Core.Diagnostics;
 using TestBench.Core.Execution;
@@ -116,7 +115,7 @@ public sealed class BisectService
         // with no changed files.
         var changed = passing.ManifestId is { } passingManifest && failing.ManifestId is { } failingManifest
             ? new SourceSnapshotService(_database).Diff(passingManifest, failingManifest)
-            : (IReadOnlyList<ChangedFile>)Array.Empty<ChangedFile>();
+            : Array.Empty<ChangedFile>();
 
         // firstFail - lastPass - 1 counts the entries strictly between the two. With the pass at
         // index 3 and the failure at index 6, that is 2 runs. Each of them reported this test with
@@ -135,7 +134,7 @@ public sealed class BisectService
     }
 
     /// <summary>Transition, then a materialised passing tree, then half the changed files at a time.</summary>
-    public async System.Threading.Tasks.Task<BisectResult> BisectAsync(
+    public async Task<BisectResult> BisectAsync(
         string test,
         string? projectPath = null,
         int maxTrials = DefaultMaxTrials,
@@ -232,7 +231,7 @@ public sealed class BisectService
     /// suspects reproduce it, so a run that stops early is reported as exactly that rather than
     /// dressed up as a finding.
     /// </summary>
-    private async System.Threading.Tasks.Task<(List<string> Suspects, bool Exhausted)> NarrowAsync(
+    private async Task<(List<string> Suspects, bool Exhausted)> NarrowAsync(
         List<string> candidates,
         List<BisectTrial> trials,
         SourceSnapshotService snapshots,
@@ -294,7 +293,7 @@ public sealed class BisectService
         return (candidates, false);
     }
 
-    private async System.Threading.Tasks.Task<bool> TrialAsync(
+    private async Task<bool> TrialAsync(
         List<BisectTrial> trials,
         SourceSnapshotService snapshots,
         long goodManifest,
@@ -378,12 +377,12 @@ public sealed class DotnetTestTrialRunner : IBisectTrialRunner
 
     public DotnetTestTrialRunner(ITestRunner? runner = null, string configuration = "Debug")
     {
-        // The default runner is created with (null, false); their meaning is not visible here.
-        _runner = runner ?? new DotnetTestRunner(null, false);
+        // Trials need only the one status, so the default runner keeps no TRX folder.
+        _runner = runner ?? new DotnetTestRunner(keepResults: false);
         _configuration = configuration;
     }
 
-    public async System.Threading.Tasks.Task<bool> DoesTestFailAsync(
+    public async Task<bool> DoesTestFailAsync(
         string projectPath,
         string test,
         CancellationToken cancellationToken)

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using LinqToDB;
 using TestBench.Core.Diagnostics;
 using TestBench.Core.Model;

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using LinqToDB;
-using LinqToDB.Data;
 using TestBench.Core.Model;
 
 namespace TestBench.Core.History;

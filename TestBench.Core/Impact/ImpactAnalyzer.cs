@@ -1,7 +1,6 @@
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
-using Microsoft.CodeAnalysis.Text;
 
 namespace TestBench.Core.Impact;
 
@@ -200,7 +199,7 @@ public sealed class ImpactAnalyzer {
         }
 
         var info = model.GetSymbolInfo(node, cancellationToken);
-        ISymbol? symbol = info.Symbol ?? model.GetSymbolInfo(node, cancellationToken).CandidateSymbols.FirstOrDefault();
+        var symbol = info.Symbol ?? info.CandidateSymbols.FirstOrDefault();
 
         // A member reference counts as a dependency on the type that declares it.
         return symbol switch {

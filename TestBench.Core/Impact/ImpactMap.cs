@@ -1,5 +1,3 @@
-using System.Collections.Frozen;
-
 namespace TestBench.Core.Impact;
 
 /// <summary>

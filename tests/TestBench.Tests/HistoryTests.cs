@@ -99,7 +99,7 @@ public sealed class HistoryTests : IDisposable
             store.SaveRun(slowed, HistoryScratch.Project, false, null);
             if (milliseconds == 10)
             {
-                Assert.Equal((1, (double?)null, false), (store.Timing("T.A")!.SampleSize, store.Timing("T.A")!.ChangePercent, store.Timing("T.A")!.IsRegression));
+                Assert.Equal((1, null, false), (store.Timing("T.A")!.SampleSize, store.Timing("T.A")!.ChangePercent, store.Timing("T.A")!.IsRegression));
             }
         }
 
@@ -139,7 +139,7 @@ public sealed class HistoryTests : IDisposable
         Assert.Equal(passedAgain, store.FindLastRunWhereTestPassed("T.A")!.Id);
         Assert.Equal(passedAgain, store.Explain("T.A").LastPassingRunId);
         var transition = new BisectService(database).FindTransition("T.A", HistoryScratch.Project);
-        Assert.Equal((passedAgain, (long?)null), (transition.LastPassingRunId, transition.FirstFailingRunId));
+        Assert.Equal((passedAgain, null), (transition.LastPassingRunId, transition.FirstFailingRunId));
 
         var changed = _scratch.Record(1, null, ("T.A", Pass, "c"));
         var drift = Assert.Single(new OutputDriftDetector(database).AgainstPrevious(changed).Drifts);
