@@ -42,7 +42,7 @@ public sealed class VsTestRunner : ITestRunner
         if (consolePath is null)
         {
             return Failure(runId, started,
-                "vstest.console.dll could not be located. Set TESTBENCH_VSTEST_CONSOLE to its full path.");
+                $"vstest.console.dll could not be located. Set {VsTestConsoleLocator.OverrideEnvironmentVariable} to its full path.");
         }
 
         if (options.Build)

@@ -32,10 +32,10 @@ public static class PostRunAnalyzer
         ArgumentNullException.ThrowIfNull(database);
         var warnings = new List<string>();
 
-        // Detection is capped at 200 lost updates, so the reported count never exceeds that cap
-        // even when more changes were discarded.
+        // The search covers the detector's default window of recent runs; a run outside it
+        // reports no discarded changes.
         var lostUpdates = new LostUpdateDetector(database)
-            .DetectForRun(runId, projectPath, 200);
+            .DetectForRun(runId, projectPath, LostUpdateDetector.DefaultRunLimit);
         if (lostUpdates.Count > 0)
         {
             var changedByOtherAgents = lostUpdates.Where(update => update.DifferentAgents).ToList();
