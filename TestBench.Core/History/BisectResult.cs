@@ -1,18 +1,18 @@
 namespace TestBench.Core.History;
 
 /// <summary>
-/// One trial of a bisection &#x2014; one selective overlay built from a subset of the candidate files, and pass
-/// &#x2F; fail result for the failing test.
+/// One trial of a bisection — one selective overlay built from a subset of the candidate files, and its
+/// pass/fail result for the failing test.
 /// </summary>
 /// <param name="Index">
 /// 1-based trial number as the bisector issued them.
 /// </param>
 /// <param name="AppliedFiles">
-/// The repository-relative paths of the candidates applied to the workspace for this trial &#x2014; the subset
+/// The repository-relative paths of the candidates applied to the workspace for this trial — the subset
 /// being tested.
 /// </param>
 /// <param name="Reproduced">
-/// <see langword="true"/> when the test failed &#x2014; the trial reproduced the regression; <see langword="false"/>
+/// <see langword="true"/> when the test failed — the trial reproduced the regression; <see langword="false"/>
 /// when it passed.
 /// </param>
 /// <param name="Duration">
@@ -43,27 +43,26 @@ public sealed record BisectTrial(
 }
 
 /// <summary>
-/// The outcome of a <em>bisection</em> &#x2014; the search that narrows a regression to the smallest set of changed
+/// The outcome of a <em>bisection</em> — the search that narrows a regression to the smallest set of changed
 /// files that still reproduces it.
 /// </summary>
 /// <remarks>
 /// <para>
-/// Where <see cref="DifferentialResult"/> names single culprit <em>commits</em> and
-/// <see cref="AttributionResult"/> scores source methods for one build, a bisection works across a run-&#x2F;commit gap:
-/// it takes the changed files between a <c>good</c> pointer and a <c>bad</c> pointer and replays them as selective
-/// overlays until it isolates the smallest subset that still fails the test.
+/// A bisection works across a gap between two runs: it takes the changed files between a <c>good</c> pointer and a
+/// <c>bad</c> pointer and replays them as selective overlays until it isolates the smallest subset that still fails
+/// the test.
 /// </para>
 /// <para>
 /// One half of the result carries a hard guarantee and one half does not.
 /// <list type="bullet">
 /// <item>
-/// <b>Proven by differential execution.</b> Every reported culprit file was confirmed three times &#x2014; it
-/// reproduces the failing test, a superset also reproduces it, and its complement passes. Those facts are the
-/// increment's acceptance bar; an automated maintainer acts on them without taking a leap of faith.
+/// <b>Proven by differential execution.</b> Every reported culprit file was confirmed three times — it
+/// reproduces the failing test, a superset also reproduces it, and its complement passes. An automated maintainer
+/// acts on those facts without taking a leap of faith.
 /// </item>
 /// <item>
-/// <b>An affected-set estimate, not a proof.</b> When two changes interact &#x2014; each passing alone, the failure
-/// appearing only in combination &#x2014; a contiguous test range cannot isolate one side of the pair. The proven
+/// <b>An affected-set estimate, not a proof.</b> When two changes interact — each passing alone, the failure
+/// appearing only in combination — a contiguous test range cannot isolate one side of the pair. The proven
 /// subset still reproduces, and the minimum of the whole range still fails. The result reports that side as a
 /// superset rather than a lie.
 /// </item>
@@ -71,24 +70,24 @@ public sealed record BisectTrial(
 /// </para>
 /// </remarks>
 /// <param name="Test">
-/// Fully-qualified name of the test being bisected &#x2014; the one that fails at
+/// Fully-qualified name of the test being bisected — the one that fails at
 /// <paramref name="BadRunId"/>, absent at <paramref name="GoodRunId"/>.
 /// </param>
 /// <param name="GoodRunId">
-/// The passing pointer &#x2014; the older end of the bisected range.
+/// The passing pointer — the older end of the bisected range.
 /// </param>
 /// <param name="BadRunId">
-/// The failing pointer &#x2014; the newer end of the bisected range.
+/// The failing pointer — the newer end of the bisected range.
 /// </param>
 /// <param name="CulpritFiles">
 /// The repository-relative paths of the files proven to reproduce the failure. Three properties hold by
 /// construction, not by passing a test: the range minimum fails, the proven subset fails, and its complement
-/// passes &#x2014; so the repository with <em>only</em> these files is exactly as good as <c>good</c> and exactly as
+/// passes — so the repository with <em>only</em> these files is exactly as good as <c>good</c> and exactly as
 /// bad as <c>bad</c>.
 /// </param>
 /// <param name="CandidateFiles">
-/// Every file changed between the two pointers &#x2014; the whole search space. Identical to
-/// <see cref="RegressionHistory.ChangedFiles"/>.
+/// Every file changed between the two pointers — the whole search space. Identical to
+/// <see cref="BisectTransition.ChangedFiles"/>.
 /// </param>
 /// <param name="Trials">
 /// The full evidence: each trial's applied set and outcome, in the order the search issued them.
@@ -100,7 +99,7 @@ public sealed record BisectTrial(
 /// <see langword="true"/> when the reported files were isolated exactly and verified to reproduce.
 /// </param>
 /// <param name="Summary">
-/// One-paragraph explanation &#x2014; what was bisected, how long it took, and whether the result is exact or an
+/// One-paragraph explanation — what was bisected, how long it took, and whether the result is exact or an
 /// affected-set estimate.
 /// </param>
 public sealed record BisectResult(

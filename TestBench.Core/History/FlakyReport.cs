@@ -16,4 +16,5 @@ public sealed record FlakyReport(
 {
     /// <summary>The tests whose confidence is proven - the subset a caller should act on.</summary>
     public IReadOnlyList<FlakyTest> Proven =>
-        Tests.Where(test => test.Confidence == FlakyConfidence.Proven).ToList();}
+        Tests.Where(test => test.Confidence == FlakyConfidence.Proven).ToList();
+}

@@ -35,4 +35,5 @@ public sealed record FlakyTest(
     /// </summary>
     public string Summary() =>
         $"{FullyQualifiedName}: {Flips} flip(s) across {RunsObserved} run(s) " +
-        $"({Confidence.ToString().ToLowerInvariant()}, {FlipRate:P0} of transitions)";};
+        $"({Confidence.ToString().ToLowerInvariant()}, {FlipRate:P0} of transitions)";
+}

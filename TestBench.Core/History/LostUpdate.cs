@@ -7,7 +7,7 @@ namespace TestBench.Core.History;
 /// <see cref="OverwritingRunId"/>.
 /// </summary>
 /// <param name="Path">The workspace-relative path of the displaced file.</param>
-/// <param name="LostRunId">The earliest <c>HarnessRun</c> known to have ingested the displaced content.</param>
+/// <param name="LostRunId">The earliest run known to have ingested the displaced content.</param>
 /// <param name="LostAgent">The agent that ran then, when the ingesting run was tagged.</param>
 /// <param name="LostAtUtc">When the displaced content was last known to be intact.</param>
 /// <param name="OverwritingRunId">The first live run at which the workspace already held different content.</param>
@@ -51,9 +51,8 @@ public sealed record LostUpdate(
     }
 
     /// <summary>
-    /// Thresholds pick one unit: 45 seconds gives "45s", 90 minutes gives "2h" via 1.5 rounded? No:
-    /// 90 minutes is at least an hour, so it prints "1.5h"; 30 minutes prints "30m". A negative
-    /// span always falls into the seconds branch.
+    /// Thresholds pick one unit: 45 seconds prints "45s", 30 minutes "30m" and 90 minutes "1.5h". A
+    /// negative span always falls into the seconds branch.
     /// </summary>
     private static string FormatDuration(TimeSpan span) =>
         span.TotalMinutes < 1 ? $"{span.TotalSeconds:F0}s"

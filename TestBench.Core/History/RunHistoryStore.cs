@@ -50,7 +50,7 @@ public sealed class RunHistoryStore
     /// excluded so the history stays an honest record of what happened.
     /// </param>
     /// <param name="manifestId">
-    /// The <see cref="SourceManifest.Id"/> of the source snapshot this run was correlated with, or
+    /// The <see cref="SourceManifestRecord.Id"/> of the source snapshot this run was correlated with, or
     /// <see langword="null"/> when snapshotting was off. When non-<see langword="null"/> and this
     /// run's <see cref="ComputeResultsFingerprint"/> matches a run already saved in full against
     /// the same snapshot, the new run is saved as a <i>metadata-only</i> run: it records its own
