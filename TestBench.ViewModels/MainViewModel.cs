@@ -363,20 +363,19 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 environment[gate.EnvironmentVariable] = gate.EnabledValue;
             }
-
         }
 
         return new RunOptions
         {
-                   ProjectPath = ProjectPath ?? string.Empty,
-                   Filter = filter,
-                   Build = Build,
-                   Restore = Build,
-                   Configuration = Configuration,
-                   Verbosity = Verbosity,
-                   Environment = environment,
-                   Engine = Engine,
-               };
+            ProjectPath = ProjectPath ?? string.Empty,
+            Filter = filter,
+            Build = Build,
+            Restore = Build,
+            Configuration = Configuration,
+            Verbosity = Verbosity,
+            Environment = environment,
+            Engine = Engine,
+        };
     }
 
     private void OnTestCompleted(TestResult result)
@@ -437,7 +436,6 @@ public sealed partial class MainViewModel : ObservableObject
                 node.Status = result.Status;
                 node.Duration = result.Duration;
             }
-
             else
             {
                 // Anything the reconciler did not return is reset, so durations from an earlier
@@ -445,7 +443,6 @@ public sealed partial class MainViewModel : ObservableObject
                 node.Status = TestStatus.NotRun;
                 node.Duration = TimeSpan.Zero;
             }
-
         }
 
         foreach (var root in Roots)
@@ -570,7 +567,6 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 worst = TestStatus.Failed;
             }
-
             else if (worst != TestStatus.Failed && child.Status == TestStatus.Passed)
             {
                 worst = TestStatus.Passed;
