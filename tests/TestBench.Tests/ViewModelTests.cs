@@ -71,6 +71,8 @@ public sealed class ViewModelTests : IDisposable
         main.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(main.IsRunning)) running.Add(main.IsRunning); };
 
         await main.RunCommand.ExecuteAsync(null);
+        // The command reports IsRunning false from its own continuation, which may come after ours.
+        SpinWait.SpinUntil(() => running.Count == 2, TimeSpan.FromSeconds(10));
         Assert.Equal([true, false], running);
 
         Assert.Equal([Class + ".Fails", Class + ".Pending", Class + ".SlowGate"], main.Results.Select(result => result.FullyQualifiedName));
